@@ -52,7 +52,7 @@ partial class WebexDevice
                     else if(peer.EmailAddress.IsEmailString())
                         itemDto = (await o.RestClient.GetPeople(email: peer.EmailAddress)).Items.ToEnumerableWithNullCheck().FirstOrDefault();
                     else if (!(peer.Contact?.DisplayName).IsNullOrEmpty())
-                        itemDto = (await o.RestClient.GetPeople(name: peer.Contact.DisplayName)).Items.ToEnumerableWithNullCheck().FirstOrDefault();
+                        itemDto = (await o.RestClient.GetPeople(displayName: peer.Contact.DisplayName)).Items.ToEnumerableWithNullCheck().FirstOrDefault();
 
                     if (itemDto == null)
                         return null;

@@ -83,7 +83,7 @@ public class WebexClient : IDisposable
         return Execute(Method.Post, "/v1/telephony/calls/hangup", null, new { callId });
     }
 
-    public Task Divert(string callId, string dst, bool toVoicemail)
+    public Task Divert(string callId, string dst, bool toVoicemail = false)
     {
         return Execute(Method.Post, "/v1/telephony/calls/divert", null, new { callId, destination = dst, toVoicemail });
     }
@@ -279,16 +279,15 @@ public class WebexClient : IDisposable
         public ContentTypeFixHandler(HttpMessageHandler innerHandler)
             : base(innerHandler)
         {
-            // The private field has different names across runtimes, so both are tried;
-            // construction fails if neither exists.
+            // The private field has different names across runtimes, so both are tried; where
+            // neither exists (Mono) requests pass on unchanged.
             _field = (typeof(System.Net.Http.Headers.HttpHeaders).GetField("invalidHeaders", BindingFlags.NonPublic | BindingFlags.Instance)
-                      ?? typeof(System.Net.Http.Headers.HttpHeaders).GetField("_invalidHeaders", BindingFlags.NonPublic | BindingFlags.Instance))
-                .ThrowIfNull("Field!");
+                      ?? typeof(System.Net.Http.Headers.HttpHeaders).GetField("_invalidHeaders", BindingFlags.NonPublic | BindingFlags.Instance));
         }
 
         protected override async Task<HttpResponseMessage> SendAsync(HttpRequestMessage request, System.Threading.CancellationToken cancellationToken)
         {
-            if (request.Method == HttpMethod.Get)
+            if (request.Method == HttpMethod.Get && _field != null)
             {
                 ((HashSet<string>)_field.GetValue(request.Headers)!).Remove("Content-Type");
                 request.Headers.Remove("Content-Type");
