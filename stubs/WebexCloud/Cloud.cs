@@ -124,7 +124,6 @@ public class Cloud : IDisposable
             return Error(401, "The request requires a valid access token set in the Authorization request header.");
 
         var input = body.Length > 0 ? JObject.Parse(body) : new JObject();
-        var call = _calls.FirstOrDefault(c => (string)c["callId"] == (string)input["callId"] && IsMine(c));
         switch (route)
         {
             case "GET /v1/people/me":
@@ -148,7 +147,7 @@ public class Cloud : IDisposable
                 Change(ringing, "connected", "created");
                 return (204, null);
             case "POST /v1/telephony/calls/transfer":
-                var calls = new[] { input["callId1"], input["callId2"] }.Select(i => _calls.FirstOrDefault(c => (string)c["callId"] == (string)i && IsMine(c))).ToArray();
+                var calls = new[] { MyCall(input["callId1"]), MyCall(input["callId2"]) };
                 if (calls.Contains(null))
                     return Error(404, "Call not found.");
                 Log($"{calls[0]["remoteParty"]["number"]} and {calls[1]["remoteParty"]["number"]} now talk to each other");
@@ -168,6 +167,7 @@ public class Cloud : IDisposable
             return _webhooks.RemoveAll(w => (string)w["id"] == id) > 0 ? (204, null) : Error(404, "Webhook not found.");
         if (!route.StartsWith("POST /v1/telephony/calls/"))
             return Error(404, "No such resource.");
+        var call = MyCall(input["callId"]);
         if (call == null)
             return Error(404, "Call not found.");
 
@@ -288,6 +288,8 @@ public class Cloud : IDisposable
     }
 
     private bool IsMine(JObject call) => MyNumbers.Contains((string)call["ringsAt"]);
+
+    private JObject MyCall(JToken id) => _calls.FirstOrDefault(c => (string)c["callId"] == (string)id && IsMine(c));
 
     /// <summary>The call as the service shows it, without where it rings.</summary>
     private static JObject Published(JObject call)

@@ -14,6 +14,8 @@ public static class HostSettings
 {
     public const string ServiceUrl = "https://webexapis.com";
 
+    private static readonly string ServiceHost = new Uri(ServiceUrl).Host;
+
     public static void Apply(int port)
     {
         var branding = Branding.Current;
@@ -37,7 +39,7 @@ public static class HostSettings
 
         protected override Task<HttpResponseMessage> SendAsync(HttpRequestMessage request, CancellationToken cancellationToken)
         {
-            if (request.RequestUri.Host == new Uri(ServiceUrl).Host)
+            if (request.RequestUri.Host == ServiceHost)
                 request.RequestUri = new Uri(_standIn, request.RequestUri.PathAndQuery);
             return base.SendAsync(request, cancellationToken);
         }
