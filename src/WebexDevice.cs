@@ -153,7 +153,14 @@ public partial class WebexDevice : DeviceBase, IDisposable
         // monitor is stopped.
         Task.Run(() => Connection.UpdateObject(async (o) =>
         {
-            await (o?.Die() ?? Task.CompletedTask);
+            try
+            {
+                await (o?.Die() ?? Task.CompletedTask);
+            }
+            catch (Exception e)
+            {
+                Logger.Exception(e);
+            }
             o?.Dispose();
             return null;
         }));

@@ -207,7 +207,7 @@ partial class WebexDevice
             { "active",          Availability.Available },
             { "call",            Availability.OnTelephone },
             { "meeting",         Availability.InConference },
-            { "presenter",       Availability.Presenting },
+            { "presenting",      Availability.Presenting },
             { "DoNotDisturb",    Availability.DoNotDisturb },
             { "inactive",        Availability.Offline},
             { "OutOfOffice",     Availability.Away },

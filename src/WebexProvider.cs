@@ -1,5 +1,6 @@
 #nullable disable
 using System;
+using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.Linq;
 using System.Net.WebSockets;
@@ -35,7 +36,7 @@ public class WebexProvider : ICredentialsProvider, IProfileProvider
     /// <summary>
     /// Profiles keyed by first email, so later profile and device lookups can skip a second fetch.
     /// </summary>
-    private Dictionary<string, ProfileDto> _meCache = new Dictionary<string, ProfileDto>();
+    private ConcurrentDictionary<string, ProfileDto> _meCache = new ConcurrentDictionary<string, ProfileDto>();
     /// <summary>
     /// Serialises credential and profile work so a login and a profile read never run their fetches
     /// at once.

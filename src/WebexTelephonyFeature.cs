@@ -27,7 +27,7 @@ partial class WebexDevice
                     {
                         throw new MakeCallThroughUiException(startStr);
                     }
-                    Process.Start(startStr);
+                    Process.Start(new ProcessStartInfo(startStr) { UseShellExecute = true });
                     return null;
                 }
 
@@ -114,7 +114,7 @@ partial class WebexDevice
 
             var id = callEvent.Data.CallId;
             var state = CallStateMap.GetValueOrDefault(callEvent.Data.State);
-            if (state == CallState.None)
+            if (state == CallState.None && callEvent.Event != "deleted")
             {
                 return;
             }

@@ -54,6 +54,14 @@ public class TelephonyTests : StandInTests
 
         var smartphone = await Load(DeviceClass.Smartphone);
         Assert.Empty(Cloud.Webhooks);
+
+        // Disposed without unloading, while the service refuses to stop the monitor.
+        await device.Unload();
+        var disposed = await Load();
+        Cloud.Execute("revoke");
+        Branding.Current.SetString("OAuthClientIdString", "someone-else");
+        disposed.Dispose();
+        await WaitFor(() => Cloud.Listeners == 0);
     }
 
     [Fact]
@@ -162,6 +170,8 @@ public class TelephonyTests : StandInTests
 
         Send("in", "terminator", "disconnected", "deleted");
         await WaitForRemoval(device, "in");
+        Send("out", "originator", "released", "deleted");
+        await WaitForRemoval(device, "out");
     }
 
     [Fact]

@@ -43,6 +43,9 @@ public class Cloud : IDisposable
 
     public IReadOnlyList<JObject> Webhooks => _webhooks;
 
+    /// <summary>How many event sockets are open.</summary>
+    public int Listeners => _server.WebSocketServices["/events"].Sessions.Count;
+
     /// <summary>Where the console's messages go.</summary>
     public Action<string> Log { get; set; } = _ => { };
 
