@@ -115,7 +115,7 @@ public partial class WebexDevice : DeviceBase, IDisposable
             try
             {
                 var tokenService = new WebexTokenService();
-                restClient = new Client.WebexClient(tokenService, "https://webexapis.com");
+                restClient = new Client.WebexClient(tokenService, Client.WebexClient.DefaultUrl);
                 // The socket and the event monitor exist only in telephony mode; otherwise the
                 // connection holds a null socket client and a null monitor id.
                 if (TelephonyMode)
