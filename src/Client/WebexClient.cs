@@ -56,7 +56,7 @@ public class WebexClient : IDisposable
         if (!displayName.IsNullOrEmpty())
             urlParams["displayName"] = displayName;
         if (max != null)
-            urlParams["max"] = max.ToString()!;
+            urlParams["max"] = max.ToString();
 
         return await ExecuteAs<ListOfPeopleDto>(Method.Get, "/v1/people", urlParams);
     }
@@ -194,11 +194,11 @@ public class WebexClient : IDisposable
                     await _tokenService.StoreToken(token);
                     return res;
                 }
-                catch (Exception e1)
+                catch (Exception retryException)
                 {
-                    if (e1 is WebexException e2)
+                    if (retryException is WebexException retryWebexException)
                     {
-                        throw new UserFriendlyException(e2.Message, e1);
+                        throw new UserFriendlyException(retryWebexException.Message, retryException);
                     }
 
                     throw;
@@ -281,15 +281,15 @@ public class WebexClient : IDisposable
         {
             // The private field has different names across runtimes, so both are tried; where
             // neither exists (Mono) requests pass on unchanged.
-            _field = (typeof(System.Net.Http.Headers.HttpHeaders).GetField("invalidHeaders", BindingFlags.NonPublic | BindingFlags.Instance)
-                      ?? typeof(System.Net.Http.Headers.HttpHeaders).GetField("_invalidHeaders", BindingFlags.NonPublic | BindingFlags.Instance));
+            _field = typeof(System.Net.Http.Headers.HttpHeaders).GetField("invalidHeaders", BindingFlags.NonPublic | BindingFlags.Instance)
+                     ?? typeof(System.Net.Http.Headers.HttpHeaders).GetField("_invalidHeaders", BindingFlags.NonPublic | BindingFlags.Instance);
         }
 
         protected override async Task<HttpResponseMessage> SendAsync(HttpRequestMessage request, System.Threading.CancellationToken cancellationToken)
         {
             if (request.Method == HttpMethod.Get && _field != null)
             {
-                ((HashSet<string>)_field.GetValue(request.Headers)!).Remove("Content-Type");
+                ((HashSet<string>)_field.GetValue(request.Headers)).Remove("Content-Type");
                 request.Headers.Remove("Content-Type");
                 request.Headers.Add("Content-Type", "application/json");
             }
