@@ -153,14 +153,12 @@ partial class WebexDevice
             if (dto == null)
                 return null;
 
-            string avatarUrl = dto.Avatar;
-
             return await Device.Connection.ReaderLockForResult<PeerProfile>(
                 async (o) =>
                 {
                     byte[] bytes = null;
-                    if (!avatarUrl.IsNullOrEmpty())
-                        bytes = await o.RestClient.DownloadAvatar(avatarUrl);
+                    if (!dto.Avatar.IsNullOrEmpty())
+                        bytes = await o.RestClient.DownloadAvatar(dto.Avatar);
                     return new PeerProfile
                     {
                         Fullname = dto.DisplayName,
@@ -178,7 +176,7 @@ partial class WebexDevice
                     var profile = await o.RestClient.GetMe();
                     RawImage photo = null;
                     if (!profile.Avatar.IsNullOrEmpty())
-                        photo = new RawImage(await o.RestClient.DownloadAvatar((profile.Avatar)));
+                        photo = new RawImage(await o.RestClient.DownloadAvatar(profile.Avatar));
                     return new PeerProfile
                     {
                         Fullname = profile.DisplayName,

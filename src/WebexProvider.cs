@@ -148,7 +148,7 @@ public class WebexProvider : ICredentialsProvider, IProfileProvider
         var ext = me.PhoneNumbers.FirstOrDefault(f => f.Type == "work_extension")?.Value ?? "";
         var tel = me.PhoneNumbers.FirstOrDefault(f => f.Type == "work")?.Value;
 
-        var de = new[]
+        var dialingEndpoints = new[]
         {
             new DialingEndpointInfo("API", ext, "Dial using API", DeviceClass.Smartphone, false),
             new DialingEndpointInfo("Client", ext, "Dial using client", DeviceClass.Smartphone, false),
@@ -164,7 +164,7 @@ public class WebexProvider : ICredentialsProvider, IProfileProvider
                 AccessToken = credentials.AccessToken,
                 DeviceName = me.DisplayName, 
                 Extension = ext,
-                DialingEndpoints = de,
+                DialingEndpoints = dialingEndpoints,
             }
         };
     }

@@ -34,13 +34,12 @@ partial class WebexDevice
                 var dto = await o.RestClient.Dial(destination.DialString);
                 // The call is registered at once as Connecting under the server's call id, so
                 // later socket events for the same id update this entry.
-                var call = CallHub.UpdateCall(new CallUpdateInfo(dto.CallId, CallState.Connecting)
+                return CallHub.UpdateCall(new CallUpdateInfo(dto.CallId, CallState.Connecting)
                 {
                     Direction = CallDirection.Outgoing,
                     Called = Device.CreateContact(new ContactInfo(destination.DialString)),
                     Caller = Device.OwnerContactInt
                 }, UpdateCallAction.Set);
-                return call;
             });
         }
 
