@@ -112,15 +112,15 @@ partial class WebexDevice
             }
 
             var id = callEvent.Data.CallId;
-            var state = CallStateMap.GetValueOrDefault(callEvent.Data.State);
-            if (state == CallState.None && callEvent.Event != "deleted")
-            {
-                return;
-            }
-
             if (callEvent.Event == "deleted")
             {
                 CallHub.RemoveCallByHostId(id);
+                return;
+            }
+
+            var state = CallStateMap.GetValueOrDefault(callEvent.Data.State);
+            if (state == CallState.None)
+            {
                 return;
             }
 
